@@ -21,6 +21,11 @@ namespace DocabDbControl.Common
                 WindowsIdentity wi = WindowsIdentity.GetCurrent();
                 return wi.User.ToString();
             }
+            catch (NotImplementedException)
+            {
+                // Mono implements no WindowsIdentity.User; the logon user's name stands for the SID there.
+                return WindowsIdentity.GetCurrent().Name;
+            }
             catch (Exception)
             {
                 // Null rather than throwing when the identity or its SID cannot be read.

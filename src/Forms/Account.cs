@@ -1,0 +1,105 @@
+using System;
+using System.ComponentModel;
+using System.Drawing;
+using System.Windows.Forms;
+
+using DocabDbControl.Common;
+using DocabDbControl.Model;
+
+namespace DocabDbControl.Forms
+{
+    public class Account : Form
+    {
+        private Label labTitle;
+        private ListView listAccounts;
+        private ColumnHeader colUserId;
+        private ColumnHeader colDocabDirectory;
+
+        private IContainer components = null;
+
+        public Account()
+        {
+            InitializeComponent();
+        }
+
+        private void Account_Load(object sender, EventArgs e)
+        {
+            this.Text = Const.MSGBOX_TITLE;
+
+            // ログオンユーザのアカウントを一覧に表示する
+            this.listAccounts.Items.Clear();
+            foreach (DocabAccount account in DocabAccount.GetAccounts())
+            {
+                ListViewItem item = new ListViewItem(new string[] { account.UserId, account.DocabDirectory });
+                item.Tag = account;
+                this.listAccounts.Items.Add(item);
+            }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            this.labTitle = new Label();
+            this.listAccounts = new ListView();
+            this.colUserId = new ColumnHeader();
+            this.colDocabDirectory = new ColumnHeader();
+            this.SuspendLayout();
+            // 
+            // labTitle
+            // 
+            this.labTitle.AutoSize = true;
+            this.labTitle.Location = new Point(12, 9);
+            this.labTitle.Name = "labTitle";
+            this.labTitle.Size = new Size(250, 12);
+            this.labTitle.TabIndex = 0;
+            this.labTitle.Text = "処理するアカウントを選択してください。";
+            // 
+            // listAccounts
+            // 
+            this.listAccounts.Columns.AddRange(new ColumnHeader[] { this.colUserId, this.colDocabDirectory });
+            this.listAccounts.FullRowSelect = true;
+            this.listAccounts.HideSelection = false;
+            this.listAccounts.Location = new Point(12, 30);
+            this.listAccounts.MultiSelect = false;
+            this.listAccounts.Name = "listAccounts";
+            this.listAccounts.Size = new Size(476, 180);
+            this.listAccounts.TabIndex = 1;
+            this.listAccounts.UseCompatibleStateImageBehavior = false;
+            this.listAccounts.View = View.Details;
+            // 
+            // colUserId
+            // 
+            this.colUserId.Text = "ユーザID";
+            this.colUserId.Width = 150;
+            // 
+            // colDocabDirectory
+            // 
+            this.colDocabDirectory.Text = "どこでもキャビネットフォルダー";
+            this.colDocabDirectory.Width = 300;
+            // 
+            // Account
+            // 
+            this.AutoScaleDimensions = new SizeF(6F, 12F);
+            this.AutoScaleMode = AutoScaleMode.Font;
+            this.ClientSize = new Size(500, 262);
+            this.Controls.Add(this.listAccounts);
+            this.Controls.Add(this.labTitle);
+            this.FormBorderStyle = FormBorderStyle.FixedSingle;
+            this.MaximizeBox = false;
+            this.Name = "Account";
+            this.StartPosition = FormStartPosition.CenterScreen;
+            this.Text = "DB更新ツール";
+            this.Load += new EventHandler(this.Account_Load);
+            this.ResumeLayout(false);
+            this.PerformLayout();
+        }
+    }
+}
