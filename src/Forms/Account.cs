@@ -14,6 +14,7 @@ namespace DocabDbControl.Forms
         private ListView listAccounts;
         private ColumnHeader colUserId;
         private ColumnHeader colDocabDirectory;
+        private Button btnCheck;
 
         private IContainer components = null;
 
@@ -36,6 +37,35 @@ namespace DocabDbControl.Forms
             }
         }
 
+        private void btnCheck_Click(object sender, EventArgs e)
+        {
+            DocabAccount account = this.GetSelectedAccount();
+            if (account == null)
+            {
+                return;
+            }
+
+            using (CheckProgress checkProgress = new CheckProgress())
+            {
+                checkProgress.Account = account;
+                checkProgress.ShowDialog(this);
+            }
+        }
+
+        /// <summary>
+        /// 選択中のアカウントを返す
+        /// 未選択の場合はメッセージを表示してnullを返す
+        /// </summary>
+        private DocabAccount GetSelectedAccount()
+        {
+            if (this.listAccounts.SelectedItems.Count == 0)
+            {
+                MessageBox.Show("アカウントが選択されていません。\r\n一覧からアカウントを選択してください。", Const.MSGBOX_TITLE, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                return null;
+            }
+            return (DocabAccount)this.listAccounts.SelectedItems[0].Tag;
+        }
+
         protected override void Dispose(bool disposing)
         {
             if (disposing && (components != null))
@@ -51,6 +81,7 @@ namespace DocabDbControl.Forms
             this.listAccounts = new ListView();
             this.colUserId = new ColumnHeader();
             this.colDocabDirectory = new ColumnHeader();
+            this.btnCheck = new Button();
             this.SuspendLayout();
             // 
             // labTitle
@@ -85,11 +116,22 @@ namespace DocabDbControl.Forms
             this.colDocabDirectory.Text = "どこでもキャビネットフォルダー";
             this.colDocabDirectory.Width = 300;
             // 
+            // btnCheck
+            // 
+            this.btnCheck.Location = new Point(12, 222);
+            this.btnCheck.Name = "btnCheck";
+            this.btnCheck.Size = new Size(120, 28);
+            this.btnCheck.TabIndex = 2;
+            this.btnCheck.Text = "データ一覧出力";
+            this.btnCheck.UseVisualStyleBackColor = true;
+            this.btnCheck.Click += new EventHandler(this.btnCheck_Click);
+            // 
             // Account
             // 
             this.AutoScaleDimensions = new SizeF(6F, 12F);
             this.AutoScaleMode = AutoScaleMode.Font;
             this.ClientSize = new Size(500, 262);
+            this.Controls.Add(this.btnCheck);
             this.Controls.Add(this.listAccounts);
             this.Controls.Add(this.labTitle);
             this.FormBorderStyle = FormBorderStyle.FixedSingle;
