@@ -15,6 +15,7 @@ namespace DocabDbControl.Forms
         private ColumnHeader colUserId;
         private ColumnHeader colDocabDirectory;
         private Button btnCheck;
+        private Button btnUpdate;
 
         private IContainer components = null;
 
@@ -52,6 +53,27 @@ namespace DocabDbControl.Forms
             }
         }
 
+        private void btnUpdate_Click(object sender, EventArgs e)
+        {
+            DocabAccount account = this.GetSelectedAccount();
+            if (account == null)
+            {
+                return;
+            }
+
+            string msg = string.Format("{0} のDB更新を行います。\r\nどこでもキャビネットを停止し、どこでもキャビネットフォルダーを退避します。\r\n\r\nよろしいですか？", account.UserId);
+            if (MessageBox.Show(msg, Const.MSGBOX_TITLE, MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK)
+            {
+                return;
+            }
+
+            using (Progress progress = new Progress())
+            {
+                progress.Account = account;
+                progress.ShowDialog(this);
+            }
+        }
+
         /// <summary>
         /// 選択中のアカウントを返す
         /// 未選択の場合はメッセージを表示してnullを返す
@@ -82,6 +104,7 @@ namespace DocabDbControl.Forms
             this.colUserId = new ColumnHeader();
             this.colDocabDirectory = new ColumnHeader();
             this.btnCheck = new Button();
+            this.btnUpdate = new Button();
             this.SuspendLayout();
             // 
             // labTitle
@@ -126,11 +149,22 @@ namespace DocabDbControl.Forms
             this.btnCheck.UseVisualStyleBackColor = true;
             this.btnCheck.Click += new EventHandler(this.btnCheck_Click);
             // 
+            // btnUpdate
+            // 
+            this.btnUpdate.Location = new Point(138, 222);
+            this.btnUpdate.Name = "btnUpdate";
+            this.btnUpdate.Size = new Size(120, 28);
+            this.btnUpdate.TabIndex = 3;
+            this.btnUpdate.Text = "DB更新";
+            this.btnUpdate.UseVisualStyleBackColor = true;
+            this.btnUpdate.Click += new EventHandler(this.btnUpdate_Click);
+            // 
             // Account
             // 
             this.AutoScaleDimensions = new SizeF(6F, 12F);
             this.AutoScaleMode = AutoScaleMode.Font;
             this.ClientSize = new Size(500, 262);
+            this.Controls.Add(this.btnUpdate);
             this.Controls.Add(this.btnCheck);
             this.Controls.Add(this.listAccounts);
             this.Controls.Add(this.labTitle);
