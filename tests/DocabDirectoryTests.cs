@@ -1,9 +1,7 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using DocabDbControl.Common;
 using DocabDbControl.Logic;
 using Xunit;
 
@@ -26,15 +24,8 @@ namespace DocabDbControl.Tests
                 var docabDir = new DocabDirectory(cabinet + Path.DirectorySeparatorChar);
                 int progress = 0;
                 docabDir.CheckProgressChanged += (sender, e) => progress++;
-                string[] lines;
-                using (Log log = Log.CreateInstance())
-                {
-                    docabDir.CheckDocabDirectory();
-                    string path = Path.Combine(log.LogDir, log.LogFile);
-                    log.CloseLogFile();
-                    lines = File.ReadAllLines(path, Encoding.GetEncoding("Shift_JIS"));
-                    File.Delete(path);
-                }
+                docabDir.CheckDocabDirectory();
+                string[] lines = TestAccounts.ReadLog();
 
                 Assert.Equal(docabDir.GetObjectCount(), lines.Length);
                 Assert.Equal(lines.Length, progress);

@@ -4,8 +4,6 @@ using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
-using DocabDbControl.Common;
 using DocabDbControl.Forms;
 using DocabDbControl.Logic;
 using DocabDbControl.Model;
@@ -30,7 +28,7 @@ namespace DocabDbControl.Tests
 
                 // The test host is not DocabDbControl.exe, so Start, the last step, cannot find the client here.
                 Assert.ThrowsAny<Exception>(() => new Progress().UpdateDatabase(account));
-                string[] log = ReadLog();
+                string[] log = TestAccounts.ReadLog();
 
                 Assert.True(client.HasExited);
                 Assert.True(File.Exists(Path.Combine(escaped, "sub", "data.txt")));
@@ -57,7 +55,7 @@ namespace DocabDbControl.Tests
                 try
                 {
                     var ex = Assert.Throws<EscapedDirectoryException>(() => new Progress().UpdateDatabase(account));
-                    ReadLog();
+                    TestAccounts.ReadLog();
 
                     Assert.Contains(cabinet + "_", ex.Message);
                     Assert.True(File.Exists(Path.Combine(cabinet, "desktop.ini")));
@@ -70,16 +68,6 @@ namespace DocabDbControl.Tests
                     Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
                 }
             }
-        }
-
-        /// <summary>ログを読んで削除する</summary>
-        private static string[] ReadLog()
-        {
-            Log log = Log.CreateInstance();
-            string path = Path.Combine(log.LogDir, log.LogFile);
-            string[] lines = File.ReadAllLines(path, Encoding.GetEncoding("Shift_JIS"));
-            File.Delete(path);
-            return lines;
         }
 
         private static List<string> ReadJobs(string path)

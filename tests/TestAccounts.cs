@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using Microsoft.Win32;
 using DocabDbControl.Common;
 using Xunit;
@@ -40,6 +41,19 @@ namespace DocabDbControl.Tests
             {
                 slot.SetValue(name, value);
             }
+        }
+
+        /// <summary>
+        /// ログを閉じて読み、削除する
+        /// </summary>
+        public static string[] ReadLog()
+        {
+            Log log = Log.CreateInstance();
+            log.CloseLogFile();
+            string path = Path.Combine(log.LogDir, log.LogFile);
+            string[] lines = File.ReadAllLines(path, Encoding.GetEncoding("Shift_JIS"));
+            File.Delete(path);
+            return lines;
         }
 
         public void Dispose()
