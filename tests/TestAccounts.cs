@@ -74,7 +74,7 @@ namespace DocabDbControl.Tests
                 }
                 key.SetValue("AccountNumber", this.accountNumber);
             }
-            if (!this.hadInstallInfo)
+            if (!this.hadInstallInfo && File.Exists(Path.Combine(DataDir, Const.CONFIGFILE)))
             {
                 File.Delete(Path.Combine(DataDir, Const.CONFIGFILE));
                 Directory.Delete(Path.Combine(DataDir, "DocodemoCabinetClient"), true);
