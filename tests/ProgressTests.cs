@@ -4,6 +4,7 @@ using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using DocabDbControl.Common;
 using DocabDbControl.Forms;
 using DocabDbControl.Logic;
 using DocabDbControl.Model;
@@ -67,6 +68,31 @@ namespace DocabDbControl.Tests
                 {
                     Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
                 }
+            }
+        }
+
+        [Fact]
+        public void UpdateObjectsReturnsAnErrorWhenTheSequenceResetFails()
+        {
+            using (var accounts = new TestAccounts())
+            {
+                Guid guid = accounts.Add("alice");
+                DocabAccount account = DocabAccount.GetAccounts().Single(a => a.Guid == guid);
+                // Without AUTOINCREMENT the object DB has no sqlite_sequence table to reset.
+                string objectDb = Path.Combine(TestAccounts.DataDir, guid + "_object.db");
+                File.Delete(objectDb);
+                using (var connect = new SQLiteConnection(string.Format("data source=\"{0}\"", objectDb)))
+                using (var command = new SQLiteCommand("CREATE TABLE jobdata (id INTEGER PRIMARY KEY, direction INTEGER, path TEXT); INSERT INTO jobdata (direction, path) VALUES (1, 'download')", connect))
+                {
+                    connect.Open();
+                    command.ExecuteNonQuery();
+                }
+
+                long ret = DocabObject.UpdateObjects(Log.CreateInstance(), account);
+                TestAccounts.ReadLog();
+
+                Assert.True(ret < 0);
+                Assert.Equal(new[] { "1 download" }, ReadJobs(objectDb));
             }
         }
 

@@ -43,13 +43,13 @@ namespace DocabDbControl.Common
 		{
 			if ( !Directory.Exists( m_logDir ) ) { Directory.CreateDirectory( m_logDir ); }
             // One file per open, named by second, e.g. DocabDbControl_20240131_093005.txt; a
-            // reopen within the same second overwrites it.
+            // reopen within the same second appends to it.
             m_fileName = string.Format(Const.LOG_FILE, DateTime.Now.ToString("yyyyMMdd_HHmmss", DateTimeFormatInfo.InvariantInfo));
             string path = Path.Combine( m_logDir, m_fileName );
 
-			// Shift_JIS keeps the Japanese text readable by local tools; append=false truncates
-			// any file of the same name.
-			m_stream = new StreamWriter( path, false, Encoding.GetEncoding( "Shift_JIS" ) );
+			// Shift_JIS keeps the Japanese text readable by local tools; append=true keeps the
+			// entries of a file of the same name.
+			m_stream = new StreamWriter( path, true, Encoding.GetEncoding( "Shift_JIS" ) );
 		}
 
 

@@ -46,9 +46,8 @@ namespace DocabDbControl.Common
             var psInfo = new ProcessStartInfo();
             psInfo.FileName = command;
             psInfo.RedirectStandardInput = false;
-            // Standard output is redirected but never read; a child writing much output can fill
-            // the pipe and block, and WaitForExit then never returns.
-            psInfo.RedirectStandardOutput = true;
+            // Standard output is not read, so it is not redirected: a full pipe would block the child.
+            psInfo.RedirectStandardOutput = false;
             psInfo.UseShellExecute = false;
             psInfo.CreateNoWindow = true;
             psInfo.Arguments = args;
@@ -56,14 +55,15 @@ namespace DocabDbControl.Common
             {
                 psInfo.WorkingDirectory = workingDir;
             }
-            Process p = Process.Start(psInfo);
-            if (wait)
+            using (Process p = Process.Start(psInfo))
             {
-                p.WaitForExit();
-                return p.ExitCode;
+                if (wait)
+                {
+                    p.WaitForExit();
+                    return p.ExitCode;
+                }
             }
-            // Without wait the return is always 0, not an exit code, and the Process object is not
-            // disposed.
+            // Without wait the return is always 0, not an exit code.
             return 0;
         }
 

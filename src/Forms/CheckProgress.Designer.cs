@@ -64,11 +64,11 @@ namespace DocabDbControl.Forms
 
         private void backgroundWorker1_DoWork(object sender, DoWorkEventArgs e)
         {
+            e.Result = false;
             try
             {
                 using (Log log = Log.CreateInstance())
                 {
-                    e.Result = false;
                     DocabAccount docabAccount = (DocabAccount)e.Argument;
 
                     DocabDirectory docabDir = null;

@@ -92,7 +92,14 @@ namespace DocabDbControl.Forms
                     docabDir.EscapeDirectory();
                 });
                 this.RunStep(log, 2, "オブジェクトDB削除", () => DocabObject.DeleteObjects(docabAccount));
-                this.RunStep(log, 3, "オブジェクトDB更新", () => DocabObject.UpdateObjects(log, docabAccount));
+                this.RunStep(log, 3, "オブジェクトDB更新", () =>
+                {
+                    // 負の戻り値はjobdataの削除が失敗しロールバックされたことを表す
+                    if (DocabObject.UpdateObjects(log, docabAccount) < 0)
+                    {
+                        throw new ApplicationException("オブジェクトDBのjobdataを削除できませんでした。");
+                    }
+                });
                 this.RunStep(log, 4, "どこでもキャビネットフォルダー再作成", () => docabDir.RecreateDirectory());
                 this.RunStep(log, 5, "退避フォルダーデータ一覧出力", () => docabDir.CheckEscapedDirectory());
                 this.RunStep(log, 6, "退避フォルダー整理", () => docabDir.CleanupEscapedDirectory());

@@ -255,7 +255,7 @@ namespace DocabDbControl.Logic
             foreach (var f in files)
             {
                 // The setting files are not logged, as GetObjectCount also leaves them out.
-                if (f.FullName.ToLower().EndsWith("desktop.ini") || f.FullName.ToLower().EndsWith("dococabi.ini"))
+                if (f.Name.ToLower() == "desktop.ini" || f.Name.ToLower() == "dococabi.ini")
                 {
                     // desktop.iniはスキップ
                     continue;
@@ -328,7 +328,7 @@ namespace DocabDbControl.Logic
             string conflictDirectory = Path.Combine(this.escapedDirectory, this.desktopIni.ConflictDirectoryName).ToLower();
             string targetLower = path.ToLower();
 
-            if (targetLower.EndsWith("desktop.ini") || targetLower.EndsWith("dococabi.ini"))
+            if (Path.GetFileName(targetLower) == "desktop.ini" || Path.GetFileName(targetLower) == "dococabi.ini")
             {
                 //  desktopのスタートアップで作った場合に、desktop.iniが属するワークディレクトリ名が誤って判断されてしまい、
                 //  フォルダーロックされたディレクトリ内に生成されたdesktop.iniであるにもかかわらず、退避時にそのファイルだけが残留する
@@ -339,9 +339,9 @@ namespace DocabDbControl.Logic
                 }
             }
 
-            // A prefix test, so a sibling whose name starts with the conflict folder's name also
-            // counts as inside it.
-            if(targetLower.StartsWith(conflictDirectory))
+            // The conflict folder itself, or a path below it; a sibling that merely starts with its
+            // name is not inside it.
+            if(targetLower == conflictDirectory || targetLower.StartsWith(conflictDirectory + Path.DirectorySeparatorChar))
             {
                 return true;
             }
@@ -417,7 +417,7 @@ namespace DocabDbControl.Logic
                     f.Attributes &= ~FileAttributes.ReadOnly;
                 }
                 f.Delete();
-                if (!f.FullName.ToLower().EndsWith("desktop.ini") && !f.FullName.ToLower().EndsWith("dococabi.ini"))
+                if (f.Name.ToLower() != "desktop.ini" && f.Name.ToLower() != "dococabi.ini")
                 {
                     Log.CreateInstance().Write(f.FullName);
                 }

@@ -152,6 +152,8 @@ namespace DocabDbControl.Model
                         catch (Exception e)
                         {
                             log.Write("jobdataのトランケート処理で例外が発生しました。", e);
+                            // ロールバックされるので、削除件数ではなくエラーを返す
+                            ret = -1;
                         }
                         finally
                         {
