@@ -37,7 +37,7 @@ namespace DocabDbControl.Forms
             InitializeComponent();
         }
 
-        private void Progress_Load(object sender, EventArgs e)
+        private void CheckProgress_Load(object sender, EventArgs e)
         {
             this.Text = Properties.Resources.AppName + " " + this.Text;
             labTitle.Text = string.Format("{0} のどこでもキャビネットフォルダーデータ一覧を出力しています。\r\nコンピューターの電源を切らないでください。", account.UserId);
@@ -210,7 +210,7 @@ namespace DocabDbControl.Forms
             this.ShowInTaskbar = false;
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "DB更新ツール";
-            this.Load += new EventHandler(this.Progress_Load);
+            this.Load += new EventHandler(this.CheckProgress_Load);
             this.ResumeLayout(false);
             this.PerformLayout();
         }
