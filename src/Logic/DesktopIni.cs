@@ -115,15 +115,15 @@ namespace DocabDbControl.Logic
         /// <param name="cabinetPath">キャビネットパス</param>
         public void CreateDesktopIni(string cabinetPath)
         {
-            makecb(this.accountGuid.ToString(), cabinetPath);
+            WriteDesktopIniFiles(this.accountGuid.ToString(), cabinetPath);
         }
 
         /// <summary>
-        /// desktop.ini直下にdesktop.iniを書き込む
+        /// フォルダ直下とアカウントフォルダにdesktop.iniを書き込む
         /// </summary>
         /// <param name="guid">GUID</param>
         /// <param name="folder">書き込むフォルダ</param>
-        private static void makecb(string guid, string folder)
+        private static void WriteDesktopIniFiles(string guid, string folder)
         {
             // デスクトップ２のdesktop.iniを生成する
             string accountfolder = "{" + guid + "}";
@@ -139,7 +139,7 @@ namespace DocabDbControl.Logic
             // 現在のインストールパスを取得
             string installPath;
             string installXmlPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)
-                , Application.CompanyName, Application.ProductName, "InstallInfo.DocabClient.xml");
+                , Application.CompanyName, Application.ProductName, Const.CONFIGFILE);
             // Without the install XML, a fixed path chosen by OS bitness locates the icon.
             if(File.Exists(installXmlPath))
             {
