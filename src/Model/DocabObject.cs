@@ -53,14 +53,14 @@ namespace DocabDbControl.Model
         public static void DeleteObjects(DocabAccount account)
         {
             // 現在のオブジェクトファイルを削除
-            string escapRoot = System.IO.Path.Combine(
+            string dataRoot = System.IO.Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 Application.CompanyName,
                 Application.ProductName);
             // The trailing wildcard also matches SQLite side files such as -journal or -wal, so no
             // stale journal is replayed onto the fresh copy.
-            string[] objBakDirs = Directory.GetFiles(escapRoot, account.Guid.ToString() + "_object.db*", SearchOption.TopDirectoryOnly); ;
-            foreach (string path in objBakDirs)
+            string[] objectDbFiles = Directory.GetFiles(dataRoot, account.Guid.ToString() + "_object.db*", SearchOption.TopDirectoryOnly);
+            foreach (string path in objectDbFiles)
             {
                 File.Delete(path);
             }
@@ -69,7 +69,7 @@ namespace DocabDbControl.Model
             string installXmlPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                 Application.CompanyName,
                 Application.ProductName,
-                "InstallInfo.DocabClient.xml");
+                Const.CONFIGFILE);
 
             // The client install folder is read from its install XML; Load throws if the file is
             // absent, so this step must not run before the client is installed.
@@ -78,7 +78,7 @@ namespace DocabDbControl.Model
             XElement element = xml.XPathSelectElement("InstallInfo/InstallPath");
             // File.Copy does not overwrite, which is why every matching file is deleted first.
             File.Copy(System.IO.Path.Combine(element.FirstNode.ToString(), "object.db"),
-                System.IO.Path.Combine(escapRoot, account.Guid.ToString() + "_object.db"));
+                System.IO.Path.Combine(dataRoot, account.Guid.ToString() + "_object.db"));
         }
 
         /// <summary>
@@ -89,13 +89,13 @@ namespace DocabDbControl.Model
         /// <returns>結果</returns>
         public static long UpdateObjects(Log log, DocabAccount account)
         {
-            string accoutId = account.Guid.ToString();
+            string accountGuid = account.Guid.ToString();
             long ret = 0;
             long ret2 = 0;
             // A missing object database returns 0, the same result as deleting nothing.
-            if (CheckDBFile(accoutId))
+            if (CheckDBFile(accountGuid))
             {
-                using (var connect = new SQLiteConnection(GetAccountConnectionString(accoutId)))
+                using (var connect = new SQLiteConnection(GetAccountConnectionString(accountGuid)))
                 {
                     connect.Open();
                     // Both deletes share one transaction so the job rows and their sequence
@@ -104,8 +104,7 @@ namespace DocabDbControl.Model
                     {
                         try
                         {
-                            using (var command = connect.CreateCommand()
-                                as SQLiteCommand)
+                            using (var command = connect.CreateCommand())
                             {
                                 //対象レコードを削除する
                                 command.CommandText = "DELETE FROM jobdata WHERE direction = 1";
@@ -142,7 +141,7 @@ namespace DocabDbControl.Model
                                     }
                                     else
                                     {
-                                        log.Write(string.Format("jobdataの連番をリセットしました。"));
+                                        log.Write("jobdataの連番をリセットしました。");
                                     }
                                 }
                             }
