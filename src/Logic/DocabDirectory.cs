@@ -188,16 +188,16 @@ namespace DocabDbControl.Logic
             }
 
             // どこでもG連携でどこでもG側が追加した独自ファイル
-            FileInfo[] docaboDesktopIniFiles = di.GetFiles("dococabi.ini", System.IO.SearchOption.AllDirectories);
-            foreach (FileInfo docaboDesktopIni in docaboDesktopIniFiles)
+            FileInfo[] dococabiIniFiles = di.GetFiles("dococabi.ini", System.IO.SearchOption.AllDirectories);
+            foreach (FileInfo dococabiIni in dococabiIniFiles)
             {
                 //システム属性と読み取り専用属性を除去して削除
-                docaboDesktopIni.Attributes &= ~FileAttributes.System;
-                if ((docaboDesktopIni.Attributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
+                dococabiIni.Attributes &= ~FileAttributes.System;
+                if ((dococabiIni.Attributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
                 {
-                    docaboDesktopIni.Attributes &= ~FileAttributes.ReadOnly;
+                    dococabiIni.Attributes &= ~FileAttributes.ReadOnly;
                 }
-                docaboDesktopIni.Delete();
+                dococabiIni.Delete();
             }
         }
 
@@ -436,15 +436,15 @@ namespace DocabDbControl.Logic
             }
 
             // どこでもG連携でどこでもG側が追加した独自ファイル
-            FileInfo[] docaboDesktopIniFiles = directory.GetFiles("dococabi.ini", System.IO.SearchOption.AllDirectories);
-            foreach (FileInfo docaboDesktopIni in docaboDesktopIniFiles)
+            FileInfo[] dococabiIniFiles = directory.GetFiles("dococabi.ini", System.IO.SearchOption.AllDirectories);
+            foreach (FileInfo dococabiIni in dococabiIniFiles)
             {
                 // 読み取り専用属性を除去して削除
-                if ((docaboDesktopIni.Attributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
+                if ((dococabiIni.Attributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
                 {
-                    docaboDesktopIni.Attributes &= ~FileAttributes.ReadOnly;
+                    dococabiIni.Attributes &= ~FileAttributes.ReadOnly;
                 }
-                docaboDesktopIni.Delete();
+                dococabiIni.Delete();
             }
         }
     }
