@@ -111,24 +111,22 @@ namespace DocabDbControl.Common
         }
 
         /// <summary>
-        /// ファイルのマッシュ値を取得する
+        /// ファイルのハッシュ値を取得する
         /// </summary>
         /// <param name="filePath"></param>
         /// <returns></returns>
         public static string CreateFileHash(string filePath)
         {
-            string txt;
-            MD5CryptoServiceProvider mD5 = new MD5CryptoServiceProvider();
+            byte[] hash;
+            MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
             // Sharing read, write and delete lets a file still open in another program be hashed;
             // its content may change while being read.
             using (FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete))
             {
-                txt = Convert.ToBase64String(mD5.ComputeHash(stream));
+                hash = md5.ComputeHash(stream);
             }
-            // The Base64 round trip gives back the same bytes; the result is 32 lowercase hex
-            // characters of the MD5 digest.
-            string result = BitConverter.ToString(Convert.FromBase64String(txt)).Replace("-", "").ToLower();
-            return result;
+            // The result is 32 lowercase hex characters of the MD5 digest.
+            return BitConverter.ToString(hash).Replace("-", "").ToLower();
         }
     }
 }
