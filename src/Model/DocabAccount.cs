@@ -197,9 +197,9 @@ namespace DocabDbControl.Model
         /// <summary>
         /// アカウント用SQLiteの接続文字列を取得する
         /// </summary>
-        /// <param name="id">アカウントID</param>
+        /// <param name="guid">GUID</param>
         /// <returns>アカウント用SQLiteの接続文字列</returns>
-        private static string GetAccountConnectionString(string id)
+        private static string GetAccountConnectionString(string guid)
         {
             // The path is ProgramData\Company\Product\{guid}_account.db, for example
             // C:\ProgramData\Co\Prod\1234..._account.db; the quotes keep spaces in the path
@@ -211,7 +211,7 @@ namespace DocabDbControl.Model
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                     Application.CompanyName,
                     Application.ProductName),
-                id,
+                guid,
                 "_account.db");
 
 
@@ -221,9 +221,9 @@ namespace DocabDbControl.Model
         /// <summary>
         /// 接続文字列の確認を行う
         /// </summary>
-        /// <param name="id">アカウントID</param>
+        /// <param name="guid">GUID</param>
         /// <returns>接続可能/否</returns>
-        private static bool CheckDBFile(string id)
+        private static bool CheckDBFile(string guid)
         {
             // This must build the same path as GetAccountConnectionString, or the existence check
             // and the connection would refer to different files.
@@ -233,7 +233,7 @@ namespace DocabDbControl.Model
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                     Application.CompanyName,
                     Application.ProductName),
-                id,
+                guid,
                 "_account.db")))
             {
                 return true;
